@@ -229,6 +229,8 @@ namespace FolderLock
         {
             if (string.IsNullOrEmpty(p)) return false;
             p = p.Trim().Replace('/', '\\');
+            // "\\?\C:\x" is a local path; "\\?\UNC\srv\share" stays a network one.
+            if (p.StartsWith(@"\\?\") && !p.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) p = p.Substring(4);
             if (p.StartsWith(@"\\")) return true;
             if (p.Length >= 2 && p[1] == ':')
             {
@@ -255,6 +257,8 @@ namespace FolderLock
                 if (WNetGetConnection(p.Substring(0, 2), sb, ref len) == 0 && sb.Length > 0)
                     p = sb.ToString().TrimEnd('\\') + p.Substring(2);
             }
+            // A bare "C:" would give the current folder on that drive, so it becomes the root "C:\".
+            if (p.Length == 2 && p[1] == ':') p += "\\";
             try { p = Path.GetFullPath(p); } catch { }
             // "\\srv\share\" becomes "\\srv\share", and a root "C:\" becomes "c:". Lowercasing
             // lets IsUnder compare with plain ordinal equality.
