@@ -132,10 +132,7 @@ namespace FolderLock
         private static FileSystemAccessRule Rule()
         {
             SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            return new FileSystemAccessRule(everyone, FileSystemRights.ReadData | FileSystemRights.WriteData
-                 | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes
-                 | FileSystemRights.ExecuteFile | FileSystemRights.DeleteSubdirectoriesAndFiles
-                 | FileSystemRights.WriteAttributes | FileSystemRights.Delete,
+            return new FileSystemAccessRule(everyone, DenyRights,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Deny);
         }
 
